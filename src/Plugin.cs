@@ -260,7 +260,7 @@ namespace SorterReverser {
           InserterPanel.Toast("反转未能完全恢复。功能已停用，请勿覆盖当前存档。", "Reversal could not be fully restored. The feature is disabled; do not overwrite this save.");
           return;
         }
-        if (result.Status != CommitStatus.Completed) { Cancel(r, result.Status + ": " + result.Failure?.Message, notify: true); return; }
+        if (result.Status != CommitStatus.Reversed) { Cancel(r, result.Status + ": " + result.Failure?.Message, notify: true); return; }
         Finish(r, "reversed; discarded=" + (r.Discard ? component.itemCount : 0) + " inc=" + (r.Discard ? component.itemInc : 0) + " " + "workers=" + logic.threadController.threadManager.enabledWorkerThreadCount);
         InserterPanel.Toast("方向已反转", "Direction reversed");
       } catch (Exception exc) { log.LogError(exc); Cancel(r, "preflight exception", notify: true); }

@@ -288,7 +288,7 @@ namespace SorterReverser.Game
                 return;
             }
             if (!CargoModeIsCurrent() || !SamePools() ||
-                !Connections.Matches(strict: true) ||
+                !Connections.Matches(reversed: true) ||
                 !entityPool[sorterId].Equals(nextEntity) ||
                 !posePool[inserterId].Equals(nextPose) ||
                 !animPool[sorterId].Equals(oldAnimation) ||

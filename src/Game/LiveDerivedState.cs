@@ -468,10 +468,9 @@ namespace SorterReverser.Game
         }
 
         /// <summary>
-        /// Writes the dependent records while PlanetFactory.entityPool,
-        /// factorySystem.inserterPosePool, PowerSystem and PlanetPhysics colliders
-        /// still describe the before world. The caller writes the owning entity and
-        /// pose only after this returns.
+        /// Writes the dependent records once the caller has written the owning entity
+        /// and pose rows in their after form, while PowerSystem and PlanetPhysics
+        /// colliders still describe the before world.
         /// </summary>
         internal void Apply()
         {

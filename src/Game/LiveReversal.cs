@@ -3,9 +3,8 @@
  * component, pose and animation, builds the swapped versions and the derived state, and returns an
  * object that Commit hands to the shared transaction runner. The interface methods then compare or
  * write through the selection's live pools, rechecking write authority and pool identity before
- * every write. ApplyCargoPolicy only succeeds once the targets equal newTargets and the pose
- * already equals newPose, and this class never writes the entity or the pose itself, so those
- * writes must come before it.
+ * every write. ApplyPose writes the entity and pose rows and then moves the derived records, so
+ * ApplyCargoPolicy only succeeds once the targets equal newTargets and the pose equals newPose.
  */
 using UnityEngine;
 
@@ -208,6 +207,19 @@ internal sealed class LiveReversal : Core.IReversalState {
     }
 
     /// <summary>
+    /// Writes the moved entity row and the swapped pose row, then moves the derived records, which
+    /// require both rows in their after form.
+    /// </summary>
+    public void ApplyPose() {
+        if (!canWrite() || !OwnsPools()) {
+            throw new System.InvalidOperationException("reversal lost write authority");
+        }
+        Entity = after;
+        Pose = newPose;
+        derived.Apply();
+    }
+
+    /// <summary>
     /// Requires the reversed state: connections in their reversed form, endpoints unchanged,
     /// targets applied, animation not yet touched, and derived state and pose already in their
     /// after form.
@@ -241,6 +253,28 @@ internal sealed class LiveReversal : Core.IReversalState {
             && Entity.Equals(expectedEntity) && Pose.Equals(newPose)
             && Sorter.Equals(newSorter) && Animation.Equals(newAnim)
             && selection.SameEndpoints() && derived.MatchesAfter();
+    }
+
+    /// <summary>
+    /// Undoes this class's own writes newest first; the derived records come last because their
+    /// restore needs the entity and pose rows back. Nothing is written once the pools or the
+    /// sorter's identity changed, and the answer is a fresh MatchesBefore.
+    /// </summary>
+    public bool TryRestore() {
+        if (!OwnsPools()) return false;
+        ref InserterComponent sorter = ref Sorter;
+        if (cargoAttempted) {
+            WriteAnimation(ref Animation, oldAnim);
+            WriteCargo(ref sorter, oldSorter);
+        }
+        sorter.pickTarget = oldSorter.pickTarget; sorter.pickTargetTypedId = oldSorter.pickTargetTypedId;
+        sorter.pickOffset = oldSorter.pickOffset; sorter.insertTarget = oldSorter.insertTarget;
+        sorter.insertTargetTypedId = oldSorter.insertTargetTypedId;
+        sorter.insertOffset = oldSorter.insertOffset; sorter.careNeeds = oldSorter.careNeeds;
+        Entity = before;
+        Pose = oldPose;
+        bool derivedRestored = derived.Restore();
+        return derivedRestored && MatchesBefore();
     }
 
     /// <summary>

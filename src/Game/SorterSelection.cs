@@ -187,7 +187,7 @@ internal sealed class SorterSelection {
                                    Endpoint insert, out string reason) {
         reason = string.Empty;
         if (pick.GeneratorId == 0 && insert.GeneratorId == 0) return true;
-        if (pick.Type == EntityType.Generator && insert.Type == EntityType.Generator
+        if (pick.Type == EFactoryIOTargetType.FuelGenerator && insert.Type == EFactoryIOTargetType.FuelGenerator
             && pick.Component <= short.MaxValue
             && insert.Component <= short.MaxValue
             && (factory.powerSystem.genPool[pick.Component].fuelMask
