@@ -69,7 +69,14 @@ namespace SorterReverser {
           Logger.LogWarning("Unverified game assembly (" + actual + ") at " + assembly + "; SorterReverser did not install hooks.");
           return;
         }
-
+        InstallHooks(settings);
+      } catch (Exception exc) { Logger.LogError(exc); Stop(); }
+    }
+    /// <summary>
+    /// Runs only behind the build check: Awake calls it once the game assembly matched the pinned
+    /// hash, and a host that brings its own game assembly calls it after Awake refused that assembly.
+    /// </summary>
+    internal void InstallHooks(ReversalSettings settings) {
         // The controller exists only once the hash matched, and it must exist before any patch can
         // fire.
         harmony = new Harmony(Guid);
@@ -95,7 +102,6 @@ namespace SorterReverser {
           prefix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), nameof(BeginSave))) { priority = Priority.First },
           finalizer: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Plugin), nameof(EndSave))) { priority = Priority.Last });
         Logger.LogInfo("SorterReverser hooks installed for build " + VerifiedGameBuild + "; local single-player edits only.");
-      } catch (Exception exc) { Logger.LogError(exc); Stop(); }
     }
     /// <summary>
     /// On any exception it logs and returns null, which makes Awake skip hook installation.
