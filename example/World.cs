@@ -261,7 +261,6 @@ internal sealed class World : IDisposable {
     }
 
     void BuildUi() {
-        var font = new Font { name = "stock" };
         var root = new GameObject("UI Root", typeof(RectTransform));
         ((RectTransform)root.transform).sizeDelta = new Vector2(1920f, 1080f);
         UIRoot.instance = root.AddComponent<UIRoot>();
@@ -273,22 +272,29 @@ internal sealed class World : IDisposable {
         UIRoot.instance.uiGame.generalTips = tips;
         UIDialogGroup.Instance = new GameObject("Dialog Group").AddComponent<UIDialogGroup>();
 
+        Window = OpenWindow(Main);
+    }
+
+    /// <summary>A sorter window under the UI root, showing the sorter.</summary>
+    internal UIInserterWindow OpenWindow(Sorter sorter) {
+        var font = new Font { name = "stock" };
         var windowObject = new GameObject("Sorter Window", typeof(RectTransform));
         RectTransform host = (RectTransform)windowObject.transform;
-        host.SetParent(root.transform, false);
+        host.SetParent(UIRoot.instance.transform, false);
         host.sizeDelta = new Vector2(300f, 220f);
-        Window = windowObject.AddComponent<UIInserterWindow>();
-        Window.windowTrans = host;
-        Window.titleText = AddText(host, "Title", font, "Sorter Mk.I");
-        ((RectTransform)Window.titleText.transform).anchoredPosition = new Vector2(16f, -20f);
+        UIInserterWindow window = windowObject.AddComponent<UIInserterWindow>();
+        window.windowTrans = host;
+        window.titleText = AddText(host, "Title", font, "Sorter Mk.I");
+        ((RectTransform)window.titleText.transform).anchoredPosition = new Vector2(16f, -20f);
         var filterRow = new GameObject("Filter", typeof(RectTransform));
         filterRow.transform.SetParent(host, false);
         filterRow.AddComponent<Image>().sprite = new Sprite { name = "filter-row", border = new Vector4(4f, 4f, 4f, 4f) };
-        Window.filterText = AddText((RectTransform)filterRow.transform, "Filter Text", font, "No filter");
-        Window.factory = Factory;
-        Window.factorySystem = Factory.factorySystem;
-        Window.inserterId = Main.Inserter;
-        Window._OnOpen();
+        window.filterText = AddText((RectTransform)filterRow.transform, "Filter Text", font, "No filter");
+        window.factory = Factory;
+        window.factorySystem = Factory.factorySystem;
+        window.inserterId = sorter.Inserter;
+        window._OnOpen();
+        return window;
     }
 
     static Text AddText(RectTransform parent, string name, Font font, string text) {

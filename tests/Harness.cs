@@ -6,7 +6,13 @@
  */
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
 using SorterReverser.Example;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
@@ -17,6 +23,7 @@ namespace SorterReverser.Tests;
 public abstract class GameTest : IDisposable {
     readonly TextWriter console = Console.Out;
     readonly StringWriter output = new StringWriter();
+    readonly Harmony harmony = new Harmony("SorterReverser.Tests");
     internal readonly World World;
 
     protected GameTest() {
@@ -48,7 +55,37 @@ public abstract class GameTest : IDisposable {
 
     internal string ButtonLabel => World.FlipButton.transform.Find("Label").GetComponent<Text>().text;
 
+    /// <summary>Every record the reversal owns, read from the game.</summary>
+    internal record Records(EntityData Entity, InserterComponent Sorter, InserterPose Pose, int[] Cells, int HashSlot,
+        PowerConsumerComponent Consumer, ColliderData Collider, SignData Sign, WarningData Warning, GPUOBJECT Row, ADDPOSE End,
+        PowerDiskRD Disk);
+
+    internal Records Read(Sorter s) {
+        EntityData e = Factory.entityPool[s.Entity];
+        HashSystem hash = Factory.hashSystemStatic;
+        var renderer = (InserterRenderer)World.Planet.factoryModel.gpuiManager.objectRenderers[World.SorterModel];
+        PowerSystemRenderer disks = World.Planet.factoryModel.powerSystemRenderer;
+        int[] cells = new[] { s.Entity, s.Pick, s.Insert }.SelectMany(id => Factory.entityConnPool.Skip(id * 16).Take(16)).ToArray();
+        return new Records(e, Component(s), Factory.factorySystem.inserterPosePool[s.Inserter], cells,
+            hash.hashPool[hash.bucketOffsets[e.hashAddress >> 22] + (e.hashAddress & 0x3FFFFF)],
+            Factory.powerSystem.consumerPool[e.powerConId], World.Planet.physics.GetColliderData(e.colliderId),
+            Factory.entitySignPool[s.Entity], World.Data.warningSystem.warningPool[e.warningId], renderer.instPool[e.modelId],
+            renderer.pose2Pool[e.modelId], disks.consumerArr[e.powerConId]);
+    }
+
+    /// <summary>Patches a game method with one of the test's static methods, until the test ends.</summary>
+    internal void Patch(Type type, string method, string hook, bool prefix = true) {
+        var patch = new HarmonyMethod(GetType().GetMethod(hook, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Low };
+        harmony.Patch(AccessTools.DeclaredMethod(type, method), prefix: prefix ? patch : null, postfix: prefix ? null : patch);
+    }
+
+    /// <summary>The plug-in's discard setting, as the configuration manager changes it.</summary>
+    internal ConfigEntry<bool> Discard =>
+        ((ConfigFile)typeof(BaseUnityPlugin).GetProperty("Config", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(World.Plugin))
+            .Bind("General", "DiscardHeldCargoOnReverse", false, "");
+
     public void Dispose() {
+        harmony.UnpatchAll(harmony.Id);
         World.Dispose();
         Console.SetOut(console);
     }

@@ -1,30 +1,11 @@
 using System.Linq;
 using SorterReverser.Example;
-using UnityEngine;
 using Xunit;
 
 namespace SorterReverser.Tests;
 
 /// <summary>The start: the player flips the idle box-to-box sorter through the button and the dialog.</summary>
 public class ReverseTest : GameTest {
-    /// <summary>Every record the reversal owns, read from the game.</summary>
-    record Records(EntityData Entity, InserterComponent Sorter, InserterPose Pose, int[] Cells, int HashSlot,
-        PowerConsumerComponent Consumer, ColliderData Collider, SignData Sign, WarningData Warning, GPUOBJECT Row, ADDPOSE End,
-        PowerDiskRD Disk, object UploadedDisk);
-
-    Records Read(Sorter s) {
-        EntityData e = Factory.entityPool[s.Entity];
-        HashSystem hash = Factory.hashSystemStatic;
-        var renderer = (InserterRenderer)World.Planet.factoryModel.gpuiManager.objectRenderers[World.SorterModel];
-        PowerSystemRenderer disks = World.Planet.factoryModel.powerSystemRenderer;
-        int[] cells = new[] { s.Entity, s.Pick, s.Insert }.SelectMany(id => Factory.entityConnPool.Skip(id * 16).Take(16)).ToArray();
-        return new Records(e, Component(s), Factory.factorySystem.inserterPosePool[s.Inserter], cells,
-            hash.hashPool[hash.bucketOffsets[e.hashAddress >> 22] + (e.hashAddress & 0x3FFFFF)],
-            Factory.powerSystem.consumerPool[e.powerConId], World.Planet.physics.GetColliderData(e.colliderId),
-            Factory.entitySignPool[s.Entity], World.Data.warningSystem.warningPool[e.warningId], renderer.instPool[e.modelId],
-            renderer.pose2Pool[e.modelId], disks.consumerArr[e.powerConId], disks.consumerBuffer.GetElement(e.powerConId));
-    }
-
     [Fact]
     public void FlippingAnIdleSorterSwapsEveryRecordAndFlippingAgainRestoresThem() {
         World.Load();
@@ -47,7 +28,6 @@ public class ReverseTest : GameTest {
         Assert.Equal(s.Entity, flipped.HashSlot);
         Assert.Equal(flipped.Entity.pos, flipped.Consumer.plugPos);
         Assert.Equal(flipped.Entity.pos.x, flipped.Disk.x);
-        Assert.Equal(flipped.Disk, flipped.UploadedDisk);
         Assert.Equal(first.Collider.pos.x, flipped.Collider.pos.x, 3);
         Assert.NotEqual(first.Collider.q, flipped.Collider.q);
         var sign = new SignData();

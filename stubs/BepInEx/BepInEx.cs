@@ -10,16 +10,13 @@ using BepInEx.Logging;
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
-        public string GUID { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour {
@@ -63,7 +60,7 @@ namespace BepInEx.Configuration {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
             if (entries.TryGetValue((section, key), out var found))
                 return found as ConfigEntry<T> ?? throw new ArgumentException("[" + section + "] " + key + " is already bound with another type.");
-            var entry = new ConfigEntry<T>(defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             entries.Add((section, key), entry);
             return entry;
         }
@@ -71,9 +68,7 @@ namespace BepInEx.Configuration {
 
     public class ConfigEntry<T> {
         T value;
-        internal ConfigEntry(T defaultValue, string description) { DefaultValue = value = defaultValue; Description = description; }
-        public T DefaultValue { get; }
-        public string Description { get; }
+        internal ConfigEntry(T defaultValue) { value = defaultValue; }
         public event EventHandler SettingChanged;
         public T Value {
             get => value;

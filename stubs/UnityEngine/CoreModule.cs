@@ -55,7 +55,6 @@ namespace UnityEngine {
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name, params Type[] components) {
@@ -110,21 +109,18 @@ namespace UnityEngine {
         internal readonly List<Transform> children = new List<Transform>();
         internal Transform() { }
         public Transform parent => parentTransform;
-        public Vector3 localPosition { get; set; }
-        public virtual Vector3 position => parentTransform is null ? localPosition : parentTransform.position + localPosition;
+        /// <summary>World position; a plain Transform sits at its parent's.</summary>
+        public virtual Vector3 position => parentTransform is null ? Vector3.zero : parentTransform.position;
 
         public void SetParent(Transform parent, bool worldPositionStays) {
             for (var p = parent; p is not null; p = p.parentTransform) if (ReferenceEquals(p, this)) throw new InvalidOperationException("cycle");
-            Vector3 before = position;
             Detach();
             parentTransform = parent;
             parent?.children.Add(this);
-            if (worldPositionStays) MoveBy(before - position);
             gameObject?.Wake();
         }
 
         internal void Detach() { parentTransform?.children.Remove(this); parentTransform = null; }
-        private protected virtual void MoveBy(Vector3 delta) => localPosition += delta;
 
         public Transform Find(string name) {
             foreach (var c in children) if (c.gameObject.name == name) return c;
@@ -168,8 +164,6 @@ namespace UnityEngine {
                 return new Vector3(o.x + r.x + r.width * ax + anchoredPosition.x, o.y + r.y + r.height * ay + anchoredPosition.y, 0f);
             }
         }
-
-        private protected override void MoveBy(Vector3 delta) => anchoredPosition += new Vector2(delta.x, delta.y);
 
         public void GetWorldCorners(Vector3[] fourCornersArray) {
             Vector3 o = position; Rect r = rect;

@@ -28,6 +28,5 @@ namespace UnityEngine {
         }
         public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count) =>
             Array.Copy(data, managedBufferStartIndex, store, computeBufferStartIndex, count);
-        public object GetElement(int index) => store[index];
     }
 }

@@ -19,7 +19,7 @@ namespace UnityEngine.UI {
     public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
@@ -57,12 +57,12 @@ namespace UnityEngine.UI {
     }
 
     public struct ColorBlock {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
+        public float fadeDuration;
         public static ColorBlock defaultColorBlock => new ColorBlock {
             normalColor = new Color(1f, 1f, 1f, 1f), highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
             pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f), selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f,
+            fadeDuration = 0.1f,
         };
     }
 
