@@ -6,7 +6,7 @@
 using System;
 using SorterReverser.Example;
 
-using var world = new World();
+var world = new World();
 world.Load();
 Print("before", world);
 world.Frame();
@@ -16,6 +16,9 @@ Console.WriteLine("[player] clicks Reverse");
 UIMessageBox.messageStack[^1].OnButton2Click();
 for (int frame = 1; frame <= 10 && SorterReverser.Plugin.HasPendingReversal; frame++) world.LogicFrame();
 Print("after", world);
+Console.WriteLine("[host] unloads the plug-in");
+world.Dispose();
+Console.WriteLine("[host] hooks installed: " + SorterReverser.Plugin.LiveHooksInstalled);
 
 static void Print(string when, World world) {
     InserterComponent sorter = world.Factory.factorySystem.inserterPool[world.Main.Inserter];
