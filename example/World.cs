@@ -254,7 +254,7 @@ internal sealed class World : IDisposable {
     }
 
     /// <summary>Links a slot of the sorter with a slot of another entity, both cells pointing at each other.</summary>
-    internal void Link(int sorter, int sorterSlot, int other, int otherSlot, bool sorterOutput) {
+    void Link(int sorter, int sorterSlot, int other, int otherSlot, bool sorterOutput) {
         int[] cells = Factory.entityConnPool;
         cells[sorter * 16 + sorterSlot] = other | (otherSlot << 24) | (sorterOutput ? 0 : 1 << 29);
         cells[other * 16 + otherSlot] = sorter | (sorterSlot << 24) | (sorterOutput ? 1 << 29 : 0);

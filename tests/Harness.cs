@@ -62,15 +62,20 @@ public abstract class GameTest : IDisposable {
 
     internal Records Read(Sorter s) {
         EntityData e = Factory.entityPool[s.Entity];
-        HashSystem hash = Factory.hashSystemStatic;
         var renderer = (InserterRenderer)World.Planet.factoryModel.gpuiManager.objectRenderers[World.SorterModel];
         PowerSystemRenderer disks = World.Planet.factoryModel.powerSystemRenderer;
         int[] cells = new[] { s.Entity, s.Pick, s.Insert }.SelectMany(id => Factory.entityConnPool.Skip(id * 16).Take(16)).ToArray();
         return new Records(e, Component(s), Factory.factorySystem.inserterPosePool[s.Inserter], cells,
-            hash.hashPool[hash.bucketOffsets[e.hashAddress >> 22] + (e.hashAddress & 0x3FFFFF)],
+            HashAt(e.hashAddress),
             Factory.powerSystem.consumerPool[e.powerConId], World.Planet.physics.GetColliderData(e.colliderId),
             Factory.entitySignPool[s.Entity], World.Data.warningSystem.warningPool[e.warningId], renderer.instPool[e.modelId],
             renderer.pose2Pool[e.modelId], disks.consumerArr[e.powerConId]);
+    }
+
+    /// <summary>The entity id the static hash holds at an address (bucket above bit 22, slot below).</summary>
+    internal int HashAt(int address) {
+        HashSystem hash = Factory.hashSystemStatic;
+        return hash.hashPool[hash.bucketOffsets[address >> 22] + (address & 0x3FFFFF)];
     }
 
     /// <summary>Patches a game method with one of the test's static methods, until the test ends.</summary>
