@@ -73,6 +73,12 @@ public class JobTests : GameTest {
         Assert.Equal(26f, ((RectTransform)World.FlipButton.transform).sizeDelta.x);
         Assert.False(World.FlipButton.transform.Find("Label").gameObject.activeInHierarchy);
         Assert.Contains("(icon only for a long title)", Output);
+        window._OnClose();
+        LDB.signals = null;
+        window._OnOpen();
+        World.Frame();
+        Assert.True(World.FlipButton.transform.Find("Label").gameObject.activeInHierarchy);
+        Assert.Equal("Flip", ButtonLabel);
 
         window._OnClose();
         window.windowTrans.sizeDelta = new Vector2(80f, 220f);

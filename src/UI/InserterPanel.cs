@@ -32,8 +32,8 @@ namespace SorterReverser.UI
         private Text _label;
         private Image _icon;
         /// <summary>
-        /// True when PanelLayout picked an icon-only layout. The label object then stays hidden,
-        /// and Refresh skips text updates.
+        /// True when PanelLayout picked an icon-only layout and an icon sprite was found. The label
+        /// object then stays hidden, and Refresh skips text updates.
         /// </summary>
         private bool _iconOnly;
         /// <summary>
@@ -438,7 +438,8 @@ namespace SorterReverser.UI
             text.raycastTarget = false;
             text.text = T("反转", "Flip");
             // In icon-only mode the label is hidden but still stored. Refresh skips it through
-            // _iconOnly.
+            // _iconOnly. Without an icon sprite there is no icon to show, so the label stays.
+            iconOnly = iconOnly && iconSprite != null;
             if (iconOnly)
             {
                 textObject.SetActive(false);
