@@ -152,14 +152,10 @@ namespace SorterReverser.Game
             this.manager = manager;
             this.renderer = renderer;
             this.powerRenderer = powerRenderer;
-            GPUOBJECT[] roots = renderer.instPool;
-            ADDPOSE[] ends = renderer.pose2Pool;
-            modelRoots = roots;
-            modelEnds = ends;
-            PowerDiskRD[] rows = powerRenderer.consumerArr;
-            ComputeBuffer rowsBuffer = powerRenderer.consumerBuffer;
-            disks = rows;
-            diskBuffer = rowsBuffer;
+            modelRoots = renderer.instPool;
+            modelEnds = renderer.pose2Pool;
+            disks = powerRenderer.consumerArr;
+            diskBuffer = powerRenderer.consumerBuffer;
             this.beforeDisk = beforeDisk;
             this.afterDisk = afterDisk;
         }
@@ -785,13 +781,11 @@ namespace SorterReverser.Game
             {
                 throw new InvalidOperationException("Power display allocation no longer owns the sorter.");
             }
-            PowerDiskRD[] values = disks;
-            ComputeBuffer buffer = diskBuffer;
             int id = power.ConsumerId;
-            values[id] = value;
+            disks[id] = value;
             // ComputeBuffer.SetData uploads exactly one element, taken from index id of the array
             // into index id of the buffer, rather than the whole array.
-            buffer.SetData(values, id, id, 1);
+            diskBuffer.SetData(disks, id, id, 1);
         }
 
         /// <summary>
@@ -915,40 +909,23 @@ namespace SorterReverser.Game
                 this.sourceSlot = sourceSlot;
                 this.targetSlot = targetSlot;
                 this.grow = grow;
-                int[] pool = system.hashPool, recycle = system.hashRecycle, offsets = system.bucketOffsets;
-                int[] bucketCursors = system.bucketCursors, bucketRecycle = system.bucketRecycleCursors;
-                oldPool = pool;
-                oldRecycle = recycle;
-                oldOffsets = offsets;
-                cursors = bucketCursors;
-                recycleCursors = bucketRecycle;
-                // The locals are reused to hold the next arrays; without growth these are the same
-                // arrays as the system's own.
-                pool = nextPool;
-                bucketCursors = nextRecycle;
-                offsets = nextOffsets;
-                this.nextPool = pool;
-                this.nextRecycle = bucketCursors;
-                this.nextOffsets = offsets;
-                int bucketStart, bucketEnd;
-                bucketStart = oldOffsets[oldBucket];
-                bucketEnd = oldOffsets[oldBucket + 1];
-                sourceBase = bucketStart;
-                sourceEnd = bucketEnd;
-                // Target base and end come from offsets[newBucket] and offsets[newBucket + 1],
-                // though the two locals hold them in swapped order here.
-                bucketEnd = oldOffsets[newBucket];
-                bucketStart = oldOffsets[newBucket + 1];
-                targetBase = bucketEnd;
-                targetEnd = bucketStart;
-                bucketStart = nextOffsets[oldBucket];
-                bucketEnd = nextOffsets[oldBucket + 1];
-                nextSourceBase = bucketStart;
-                nextSourceEnd = bucketEnd;
-                bucketEnd = nextOffsets[newBucket];
-                bucketStart = nextOffsets[newBucket + 1];
-                nextTargetBase = bucketEnd;
-                nextTargetEnd = bucketStart;
+                oldPool = system.hashPool;
+                oldRecycle = system.hashRecycle;
+                oldOffsets = system.bucketOffsets;
+                cursors = system.bucketCursors;
+                recycleCursors = system.bucketRecycleCursors;
+                // Without growth the next arrays are the same arrays as the system's own.
+                this.nextPool = nextPool;
+                this.nextRecycle = nextRecycle;
+                this.nextOffsets = nextOffsets;
+                sourceBase = oldOffsets[oldBucket];
+                sourceEnd = oldOffsets[oldBucket + 1];
+                targetBase = oldOffsets[newBucket];
+                targetEnd = oldOffsets[newBucket + 1];
+                nextSourceBase = nextOffsets[oldBucket];
+                nextSourceEnd = nextOffsets[oldBucket + 1];
+                nextTargetBase = nextOffsets[newBucket];
+                nextTargetEnd = nextOffsets[newBucket + 1];
                 sourceCursor = cursors[oldBucket];
                 sourceRecycleCount = recycleCursors[oldBucket];
                 targetCursor = cursors[newBucket];
@@ -1277,7 +1254,6 @@ namespace SorterReverser.Game
                     return;
                 }
                 attempted = true;
-                int nextSourceBase = this.nextSourceBase;
                 // Without growth these writes go straight into the live arrays; with growth they
                 // go into the next arrays, which are not yet installed.
                 nextPool[TargetIndex] = objectId;
