@@ -220,13 +220,13 @@ namespace SorterReverser.Game
                 !factory.factorySystem.inserterPool[sorter.id].Equals(sorter) || before.id != sorterId ||
                 !factory.entityPool[sorterId].Equals(before) ||
                 !factory.factorySystem.inserterPosePool[sorter.id].Equals(beforePose) ||
-                before.modelIndex != (grade == 4 ? (short)483 : (short)(40 + grade)) || before.modelId <= 0 ||
+                before.modelIndex != (grade == 4 ? 483 : 40 + grade) || before.modelId <= 0 ||
                 before.colliderId <= 0 || before.mmblockId != 0 || before.audioId != 0 ||
                 !Endpoint.IsFinite(before.pos) || !Endpoint.IsFinite(beforePose.pos2) || !IsUnit(before.rot) ||
                 !IsUnit(beforePose.rot2) || !IsUnit(after.rot) || !IsUnit(afterPose.rot2) ||
                 !after.pos.Equals(beforePose.pos2) || !afterPose.pos2.Equals(before.pos) ||
-                !SameRotation(after.rot, beforePose.rot2 * new Quaternion(0f, -1f, 0f, 0f), 0.000001f) ||
-                !SameRotation(afterPose.rot2, before.rot * new Quaternion(0f, 1f, 0f, 0f), 0.000001f))
+                !SameRotation(after.rot, beforePose.rot2 * LiveReversal.InverseOutputRole, 0.000001f) ||
+                !SameRotation(afterPose.rot2, before.rot * LiveReversal.OutputRole, 0.000001f))
             {
                 return false;
             }
@@ -1132,13 +1132,13 @@ namespace SorterReverser.Game
             /// </summary>
             private static bool ValidBucket(HashSystem system, int bucket)
             {
-                int offsets = system.bucketOffsets[bucket];
+                int start = system.bucketOffsets[bucket];
                 int end = system.bucketOffsets[bucket + 1];
                 int cursor = system.bucketCursors[bucket];
                 int recycle = system.bucketRecycleCursors[bucket];
-                return offsets >= 0 && end > offsets && end <= system.hashPool.Length &&
-                    cursor >= 0 && cursor <= end - offsets && recycle >= 0 && recycle <= cursor &&
-                    end - offsets <= 1 << 22;
+                return start >= 0 && end > start && end <= system.hashPool.Length &&
+                    cursor >= 0 && cursor <= end - start && recycle >= 0 && recycle <= cursor &&
+                    end - start <= 1 << Shift;
             }
 
             internal bool Matches(bool afterMove)
@@ -1160,20 +1160,20 @@ namespace SorterReverser.Game
                 {
                     return false;
                 }
-                // This is the source bucket's base in the selected arrays, not its end.
-                int oldEnd = offsets[oldBucket];
+                // The source bucket's base in the selected arrays.
+                int oldBase = offsets[oldBucket];
                 if (!ChangesBucket)
                 {
                     // Within one bucket the move changes nothing in the hash, so only the id at
                     // its slot is checked.
-                    return pool[oldEnd + sourceSlot] == objectId;
+                    return pool[oldBase + sourceSlot] == objectId;
                 }
                 // After the move the source slot is empty and pushed onto its recycle stack, and
                 // the target either grew its cursor by one or popped one recycle entry; before the
                 // move all these hold their captured values.
-                if (pool[oldEnd + sourceSlot] != (afterMove ? 0 : objectId) ||
+                if (pool[oldBase + sourceSlot] != (afterMove ? 0 : objectId) ||
                     recycleCursors[oldBucket] != sourceRecycleCount + (afterMove ? 1 : 0) || 
-                    recycle[oldEnd + sourceRecycleCount] != (afterMove ? sourceSlot : sourceRecycleValue) ||
+                    recycle[oldBase + sourceRecycleCount] != (afterMove ? sourceSlot : sourceRecycleValue) ||
                     cursors[newBucket] != targetCursor + (afterMove && targetRecycleCount == 0 ? 1 : 0) ||
                     recycleCursors[newBucket] != targetRecycleCount - (afterMove && targetRecycleCount > 0 ? 1 : 0))
                 {
@@ -1189,9 +1189,9 @@ namespace SorterReverser.Game
                 // The target slot holds the id after the move or its original value before it. A
                 // popped recycle entry stays in the array below the new count, so it is still
                 // compared.
-                int newEnd = offsets[newBucket];
-                return pool[newEnd + targetSlot] == (afterMove ? objectId : targetValue) &&
-                    (targetRecycleCount == 0 || recycle[newEnd + targetRecycleCount - 1] == targetSlot);
+                int newBase = offsets[newBucket];
+                return pool[newBase + targetSlot] == (afterMove ? objectId : targetValue) &&
+                    (targetRecycleCount == 0 || recycle[newBase + targetRecycleCount - 1] == targetSlot);
             }
 
             /// <summary>

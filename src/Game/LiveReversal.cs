@@ -16,8 +16,8 @@ internal sealed class LiveReversal : Core.IReversalState {
     /// rotation. It multiplies the old output-end rotation by InverseOutputRole, the conjugate and
     /// so the inverse of this unit quaternion, to get the new body rotation.
     /// </summary>
-    private static readonly Quaternion OutputRole = new Quaternion(0f, 1f, 0f, 0f);
-    private static readonly Quaternion InverseOutputRole = new Quaternion(0f, -1f, 0f, 0f);
+    internal static readonly Quaternion OutputRole = new Quaternion(0f, 1f, 0f, 0f);
+    internal static readonly Quaternion InverseOutputRole = new Quaternion(0f, -1f, 0f, 0f);
     private readonly SorterSelection selection;
     private readonly bool discard;
     private readonly System.Func<bool> canWrite;
