@@ -16,15 +16,15 @@ using UnityEngine;
 namespace SorterReverser.Game
 {
     /// <summary>
-    /// One atomic vertical slice for a prepared running sorter move.
+    /// The derived records of one prepared running sorter move, changed as one unit.
     ///
     /// This bundle owns the sorter's static hash, network-power load/coverage,
     /// physics collider, point-selection sign/warning and powered-consumer
     /// display.
     ///
-    /// Restore is intentionally all-members and exact-before-gated: a skipped
-    /// member is reported failed rather than being allowed to strand the rest
-    /// of the tick.
+    /// Restore visits every member and succeeds only when the exact before form
+    /// is back: a skipped member is reported failed rather than being allowed to
+    /// strand the rest of the tick.
     /// </summary>
     internal sealed class LiveDerivedState
     {
@@ -231,9 +231,8 @@ namespace SorterReverser.Game
                 return false;
             }
 
-            // AlterModel clears alt, and 0.95.3 PlacementApplyStep owns
-            // simpleHash mutation during reorientation. Any other drift is outside
-            // the exact inverse we prepared.
+            // Only the position, rotation, altitude and hash bits move with the
+            // body. Any other drift is outside the exact inverse we prepared.
             EntityData entityExpectation = after;
             // Copying the four allowed fields from before onto after means any other field that
             // differs between after and before fails the equality below.
@@ -306,9 +305,9 @@ namespace SorterReverser.Game
             {
                 return false;
             }
-            // Vanilla 0.95.3 may bind with the inserter's 180-degree lookup yaw;
-            // that is out of this point-selection slice's defined mobility and may
-            // be the original rendering basis rather than stale state.
+            // The game may bind the stored collider with the inserter's 180-degree
+            // lookup yaw; that may be the original rendering basis rather than
+            // stale state, so it is accepted too.
             if (beforeCollider.idType != boundBefore.idType || beforeCollider.radius != boundBefore.radius ||
                 !Near(beforeCollider.ext, boundBefore.ext, 0.001f) || !Near(beforeCollider.pos, boundBefore.pos, 0.001f) ||
                 (!SameRotation(beforeCollider.q, boundBefore.q, 0.00001f) &&
