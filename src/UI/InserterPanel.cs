@@ -312,8 +312,8 @@ namespace SorterReverser.UI
             root.anchorMin = root.anchorMax = new Vector2(0.0f, 1.0f);
             root.pivot = new Vector2(0.0f, 0.5f);
             const float rightAfterTitle = 10.0f;
-            const float preferredWidth = 46.0f;
-            const float right = 4.0f;
+            const float rightReserve = 46.0f;
+            const float leftMargin = 4.0f;
             float x = 0.0f;
             // Fallback position when there is no title. titleRight stays NaN in that case.
             float y = -20.0f;
@@ -322,25 +322,24 @@ namespace SorterReverser.UI
             Text title = window.titleText;
             if (title != null)
             {
-                Vector3[] c = new Vector3[4];
+                Vector3[] corners = new Vector3[4];
                 RectTransform titleTransform = (RectTransform)title.transform;
-                titleTransform.GetWorldCorners(c);
+                titleTransform.GetWorldCorners(corners);
                 // Corners: bottom-left = 0, top-right = 2.
-                Vector3 topLeft = host.InverseTransformPoint(c[2]);
-                Vector3 bottomLeft = host.InverseTransformPoint(c[0]);
+                Vector3 topRight = host.InverseTransformPoint(corners[2]);
+                Vector3 bottomLeft = host.InverseTransformPoint(corners[0]);
                 float titleWidth = title.preferredWidth;
                 // The right edge is the title's left edge plus its preferred text width, not its
                 // rect width, so the button follows the visible text.
                 titleRight = bottomLeft.x + titleWidth;
-                x = titleRight + rightAfterTitle;
                 // The vertical midpoint uses the y of corner 2 (top-right) and corner 0
                 // (bottom-left), both in host space.
-                y = (topLeft.y + bottomLeft.y) * 0.5f;
+                y = (topRight.y + bottomLeft.y) * 0.5f;
                 diagnostics = string.Format(
                     "title left={0:F0} glyph={1:F0} rect={2:F0} " +
                     "cornerRight={3:F0} pivot={4:F2} ap=({5:F0},{6:F0})",
                     bottomLeft.x, titleWidth, titleTransform.rect.width,
-                    topLeft.x, titleTransform.pivot.x,
+                    topRight.x, titleTransform.pivot.x,
                     titleTransform.anchoredPosition.x,
                     titleTransform.anchoredPosition.y);
             }
@@ -351,8 +350,8 @@ namespace SorterReverser.UI
                 hostPixels.width,
                 titleRight,
                 rightAfterTitle,
-                preferredWidth,
-                right);
+                rightReserve,
+                leftMargin);
             x = placement.Left;
             float width = placement.Width;
             bool iconOnly = placement.IconOnly;
