@@ -249,7 +249,7 @@ namespace SorterReverser {
       var component = selection.System.inserterPool[selection.InserterId];
       // Without discard, a sorter that is not ready keeps waiting until the deadline; a refused
       // gate also waits.
-      if ((!r.Discard && !LiveReversal.IsReady(component)) || !edits.BeginCommit()) return; GameData refresh = null;
+      if ((!r.Discard && !LiveReversal.IsReady(component)) || !edits.BeginCommit()) return; GameData failedWorld = null;
       try {
         // The callback lets TryPrepare re-check CanCommit during preparation.
         if (!LiveReversal.TryPrepare(selection, r.Discard, () => CanCommit(r, logic), out var live, out var blocked) || live == null) { Cancel(r, blocked, notify: true); return; }
@@ -258,7 +258,7 @@ namespace SorterReverser {
         // pauses the game and passes the world to EndCommit.
         if (result.Status == CommitStatus.RollbackFailed) {
           disabled = true;
-          refresh = r.World;
+          failedWorld = r.World;
           GameSave.dontSaveToLastExit = true;
           GameMain.Pause();
           Finish(r, "ROLLBACK FAILED: " + result.Failure);
@@ -270,7 +270,7 @@ namespace SorterReverser {
         Finish(r, "reversed; discarded=" + (r.Discard ? component.itemCount : 0) + " inc=" + (r.Discard ? component.itemInc : 0) + " " + "workers=" + logic.threadController.threadManager.enabledWorkerThreadCount);
         InserterPanel.Toast("方向已反转", "Direction reversed");
       } catch (Exception exc) { log.LogError(exc); Cancel(r, "preflight exception", notify: true); }
-      finally { edits.EndCommit(refresh); }
+      finally { edits.EndCommit(failedWorld); }
     }
     /// <summary>
     /// Any click while a request is pending cancels it if confirmed and is otherwise ignored.
