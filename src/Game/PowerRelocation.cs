@@ -76,11 +76,11 @@ internal sealed class PowerRelocation {
         // Dividing by newAltitude/contactRadius scales the plug onto the contact sphere. For
         // example, altitude 201 and radius 200.2 multiply each coordinate by about 0.996, giving a
         // point at length 200.2.
-        float inverseAltitude = newAltitude / contactRadius;
+        float altitudeRatio = newAltitude / contactRadius;
         var projected = new Vector3(
-            newPosition.x / inverseAltitude,
-            newPosition.y / inverseAltitude,
-            newPosition.z / inverseAltitude);
+            newPosition.x / altitudeRatio,
+            newPosition.y / altitudeRatio,
+            newPosition.z / altitudeRatio);
         if (!Endpoint.IsFinite(projected)) return false;
 
         reason = "sorter consumer membership or power node topology is inconsistent";
