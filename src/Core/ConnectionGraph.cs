@@ -19,6 +19,6 @@ internal readonly struct Port {
     /// Distinct ports need slots 0 to 15 within their entity's block; for example, entity 5, slot 2
     /// gives cell 82.
     /// </summary>
-    internal int Index => Entity * 16 + Slot;
+    internal int Index => Entity * ConnectionPlan.SlotsPerEntity + Slot;
     public override string ToString() => $"{Entity}:{Slot}";
 }

@@ -46,7 +46,7 @@ internal sealed class ConnectionPlan
         // Snapshot positions of the four changed cells: row 0 is the sorter, row 1 the pick entity
         // and row 2 (offset 32) the insert entity.
         writes = [PickSlot, SlotsPerEntity+Pick.Slot,
-                  InsertSlot, 32+Insert.Slot];
+                  InsertSlot, 2*SlotsPerEntity+Insert.Slot];
         after = (int[])before.Clone();
         // Afterwards the sorter picks from the old insert port and inserts into the old pick port,
         // and each far end's backlink swaps its sorter slot and input flag, so the result passes
