@@ -256,9 +256,9 @@ namespace SorterReverser.Game
             // Do not edit native comm arrays directly; go through the native
             // target setters.
             system.SetInserterInsertTarget(
-                inserterId, Pick.Port.Entity, (int)Pick.Offset);
+                inserterId, Pick.Port.Entity, Pick.Offset);
             system.SetInserterPickTarget(
-                inserterId, Insert.Port.Entity, (int)Insert.Offset);
+                inserterId, Insert.Port.Entity, Insert.Offset);
             InserterComponent targeted = system.inserterPool[inserterId];
             InserterPose posed = system.inserterPosePool[inserterId];
             if (!targeted.Equals(ExpectedTargets()) ||
