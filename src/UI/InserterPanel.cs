@@ -314,7 +314,6 @@ namespace SorterReverser.UI
             const float rightAfterTitle = 10.0f;
             const float rightReserve = 46.0f;
             const float leftMargin = 4.0f;
-            float x = 0.0f;
             // Fallback position when there is no title. titleRight stays NaN in that case.
             float y = -20.0f;
             float titleRight = float.NaN;
@@ -352,7 +351,7 @@ namespace SorterReverser.UI
                 rightAfterTitle,
                 rightReserve,
                 leftMargin);
-            x = placement.Left;
+            float x = placement.Left;
             float width = placement.Width;
             bool iconOnly = placement.IconOnly;
             bool clamped = placement.Clamped;
